@@ -1,6 +1,5 @@
 using System;
 using System.Security.Principal;
-using Microsoft;
 using Microsoft.Win32;
 
 namespace WMDC_Helper {
